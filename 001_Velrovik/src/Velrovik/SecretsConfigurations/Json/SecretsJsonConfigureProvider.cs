@@ -1,0 +1,28 @@
+using Velrovik.SecretsConfigurations.Json;
+using Microsoft.Extensions.Configuration.Json;
+
+namespace Velrovik.SecretsConfigurations.Json;
+
+public class SecretsJsonConfigureProvider : SecretsConfigureProvider<
+    JsonConfigurationProvider,
+    SecretsJsonConfigurationSource>
+{
+    /// <summary>
+    /// Holds the source as its JSON base type, which the standard reader's constructor takes.
+    /// </summary>
+    private readonly JsonConfigurationSource _source;
+    private JsonConfigurationProvider? _provider;
+
+    public SecretsJsonConfigureProvider(SecretsJsonConfigurationSource source)
+        : base(source)
+    {
+        _source = source;
+    }
+
+    /// <summary>
+    /// The JSON reader is built on first access and then reused, so every read goes through the
+    /// same provider instance.
+    /// </summary>
+    protected override JsonConfigurationProvider Provider =>
+        _provider ??= new JsonConfigurationProvider(_source);
+}
