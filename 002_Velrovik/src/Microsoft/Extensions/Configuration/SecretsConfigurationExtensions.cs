@@ -186,6 +186,8 @@ public static class SecretsConfigurationExtensions
 
             var secretsSource = new TSecretSource();
             secretsSource.Source.Path = secretsPath;
+            // The sibling lies beside its twin, so the twin's provider resolves it too.
+            secretsSource.Source.FileProvider = file.FileProvider;
             // The configure action runs after the path is set and before Optional, so it cannot
             // make the secrets file required.
             configure(secretsSource);
@@ -213,8 +215,9 @@ public static class SecretsConfigurationExtensions
         // "appsettings.secrets.json" -> "appsettings.json"
         // "appsettings.secrets"      -> "appsettings"
         var file = Path.GetFileName(secretsPath);
-        var ext = Path.GetExtension(file);
-        // A name with no extension is kept whole, e.g. "app.secrets" gives "app" as the base name.
+        // A name ending in ".secrets" has no extension of its own and is kept whole, e.g.
+        // "app.secrets" gives "app" as the base name.
+        var ext = file.EndsWith(".secrets", StringComparison.OrdinalIgnoreCase) ? "" : Path.GetExtension(file);
         var withoutExt = string.IsNullOrEmpty(ext) ? file : file[..^ext.Length];
         if (!withoutExt.EndsWith(".secrets", StringComparison.OrdinalIgnoreCase))
             return null;
