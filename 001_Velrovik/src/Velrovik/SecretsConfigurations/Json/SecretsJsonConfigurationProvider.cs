@@ -7,6 +7,11 @@ public partial class SecretsJsonConfigurationProvider : JsonConfigurationProvide
 {
     private SecretsJsonConfigurationSource source;
 
+    public SecretsJsonConfigurationProvider(SecretsJsonConfigurationSource source) : base(source.Source)
+    {
+        this.source = source;
+    }
+
     public override void Load(Stream stream)
     {
         // Decryption must follow base.Load, which fills Data with the parsed values.

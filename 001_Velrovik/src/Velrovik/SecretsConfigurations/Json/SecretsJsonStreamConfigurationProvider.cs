@@ -7,6 +7,11 @@ public partial class SecretsJsonStreamConfigurationProvider : JsonStreamConfigur
 {
     private SecretsJsonStreamConfigurationSource source;
 
+    public SecretsJsonStreamConfigurationProvider(SecretsJsonStreamConfigurationSource source) : base(source.Source)
+    {
+        this.source = source;
+    }
+
     public override void Load(Stream stream)
     {
         // Data is empty until the base parser has read the stream.
