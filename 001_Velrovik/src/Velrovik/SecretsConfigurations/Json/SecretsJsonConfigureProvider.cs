@@ -8,7 +8,7 @@ public class SecretsJsonConfigureProvider : SecretsConfigureProvider<
     SecretsJsonConfigurationSource>
 {
     /// <summary>
-    /// Holds the source as its JSON base type, which the standard reader's constructor takes.
+    /// Holds the wrapped JSON source, which the standard reader's constructor takes.
     /// </summary>
     private readonly JsonConfigurationSource _source;
     private JsonConfigurationProvider? _provider;
@@ -16,7 +16,7 @@ public class SecretsJsonConfigureProvider : SecretsConfigureProvider<
     public SecretsJsonConfigureProvider(SecretsJsonConfigurationSource source)
         : base(source)
     {
-        _source = source;
+        _source = source.Source;
     }
 
     /// <summary>
