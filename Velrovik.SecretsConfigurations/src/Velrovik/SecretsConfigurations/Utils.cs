@@ -59,11 +59,11 @@ public static class Utils
             aes.Key = key;
             aes.IV = iv;
             using (var encryptor = aes.CreateEncryptor())
-            using (var msDecrypt = new MemoryStream(Encoding.UTF8.GetBytes(value)))
-            using (var csDecrypt = new CryptoStream(msDecrypt, encryptor, CryptoStreamMode.Read))
+            using (var msEncrypt = new MemoryStream(Encoding.UTF8.GetBytes(value)))
+            using (var csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Read))
             using (var outputStream = new MemoryStream())
             {
-                csDecrypt.CopyTo(outputStream);
+                csEncrypt.CopyTo(outputStream);
                 return Convert.ToBase64String(outputStream.ToArray());
             }
         }
